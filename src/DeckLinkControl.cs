@@ -700,6 +700,7 @@ namespace Welvanix.DisplayLink.Video.Decklink
             _config = (IVMRFilterConfig9)_vmr;
             DsError.ThrowExceptionForHR(_config.SetRenderingMode(VMR9Mode.Windowless));
             DsError.ThrowExceptionForHR(_config.SetNumberOfStreams(1));
+            EnableMixer();
 
             _mix = (IVMRMixerControl9)_vmr;
             _wc = (IVMRWindowlessControl9)_vmr;
