@@ -131,9 +131,8 @@ namespace Welvanix.DisplayLink.Video.Decklink
             if (_deckLink != null)
             {
                 _decklinkConfig = (IDeckLinkConfiguration)_deckLink;
+                Console.WriteLine($"{nameof(DeckLinkControl)}: Support Input Format Detection: {SupportsFormatDetection}");
             }
-
-            Console.WriteLine($"{nameof(DeckLinkControl)}: Support Input Format Detection: {SupportsFormatDetection}");
         }
 
         /// <summary>
@@ -225,8 +224,7 @@ namespace Welvanix.DisplayLink.Video.Decklink
                                 desc.SampleFormat = VMR9SampleFormat.FieldSingleOdd;
                             }
                         }
-
-                        if (((uint)info.InterlaceFlags & (uint)AMInterlace.Field1First) != 0)
+                        else if (((uint)info.InterlaceFlags & (uint)AMInterlace.Field1First) != 0)
                         {
                             desc.SampleFormat = VMR9SampleFormat.FieldInterleavedEvenFirst;
                         }
@@ -236,13 +234,13 @@ namespace Welvanix.DisplayLink.Video.Decklink
                         }
                     }
 
-                    // AvgTimePerFrame is in 100 ns units, so the denominator is 10,000,000. For
-                    // example, a 25 fps source has AvgTimePerFrame 400000, so the input numerator
-                    // is 400000 and the output numerator is 800000.
-                    desc.InputSampleFreq.dwDenominator = 10000000;
-                    desc.InputSampleFreq.dwNumerator = (int)info.AvgTimePerFrame;
-                    desc.OutputFrameFreq.dwDenominator = 10000000;
-                    desc.OutputFrameFreq.dwNumerator = (int)info.AvgTimePerFrame * 2;
+                    // AvgTimePerFrame is in 100 ns units, so the numerator is 10,000,000. For
+                    // example, a 25 fps source has AvgTimePerFrame 400000, so the input frequency
+                    // is 10000000 / 400000 (25 Hz) and the output frequency twice that (50 Hz).
+                    desc.InputSampleFreq.dwNumerator = 10000000;
+                    desc.InputSampleFreq.dwDenominator = (int)info.AvgTimePerFrame;
+                    desc.OutputFrameFreq.dwNumerator = 20000000;
+                    desc.OutputFrameFreq.dwDenominator = (int)info.AvgTimePerFrame;
                     desc.dwFourCC = info.BmiHeader.Compression;
 
                     hr = deinterlaceControl.GetNumberOfDeinterlaceModes(
@@ -370,8 +368,10 @@ namespace Welvanix.DisplayLink.Video.Decklink
                             {
                                 Console.WriteLine("VMR9: Cannot set H/W de-interlace mode - using VMR9 fallback");
                             }
-
-                            Console.WriteLine("VMR9: setting vertical stretch succeeded");
+                            else
+                            {
+                                Console.WriteLine("VMR9: setting vertical stretch succeeded");
+                            }
                         }
                     }
                     else
@@ -545,7 +545,10 @@ namespace Welvanix.DisplayLink.Video.Decklink
                 Marshal.ReleaseComObject(_aviDec);
                 _aviDec = null;
             }
-            
+
+            ReleaseComAndNullify(ref _ffdShow);
+            ReleaseComAndNullify(ref _ffdShow2);
+
             if (_infTee != null)
             {
                 Marshal.ReleaseComObject(_infTee);
@@ -885,8 +888,8 @@ namespace Welvanix.DisplayLink.Video.Decklink
         }
 
         /// <summary>
-        /// Pins are matched by exact name. Each pin that does not match is left unreleased, and the
-        /// pin that does match is returned to the caller, who then owns it.
+        /// Pins are matched by exact name. Each pin that does not match is released, and the pin
+        /// that does match is returned to the caller, who then owns it.
         /// </summary>
         public static IPin GetPin(IBaseFilter filter, string pinname)
         {
@@ -902,8 +905,15 @@ namespace Welvanix.DisplayLink.Video.Decklink
                 var found = pinfo.name == pinname;
                 DsUtils.FreePinInfo(pinfo);
                 if (found)
+                {
+                    Marshal.ReleaseComObject(epins);
                     return pins[0];
+                }
+
+                Marshal.ReleaseComObject(pins[0]);
             }
+
+            Marshal.ReleaseComObject(epins);
 
             // A missing pin always throws here, so the return of null below is never reached.
             CheckHr(-1, "Pin not found");

@@ -97,7 +97,7 @@ namespace Welvanix.DisplayLink.Video.Decklink
                 _BMDVideoInputFlags.bmdVideoInputEnableFormatDetection);
             m_deckLinkInput.StartStreams();
 
-            InputFormatChanged(newDisplayMode);
+            InputFormatChanged?.Invoke(newDisplayMode);
         }
 
         void IDeckLinkInputCallback.VideoInputFrameArrived(IDeckLinkVideoInputFrame videoFrame,
@@ -109,15 +109,15 @@ namespace Welvanix.DisplayLink.Video.Decklink
                                       .HasFlag(_BMDFrameFlags.bmdFrameHasNoInputSource);
 
                 // Raises the event only when the flag changes, not for every frame.
-                if (noInputSource != m_validInputSignal)
+                if (!noInputSource != m_validInputSignal)
                 {
-                    m_validInputSignal = noInputSource;
-                    InputSignalChanged(m_validInputSignal);
+                    m_validInputSignal = !noInputSource;
+                    InputSignalChanged?.Invoke(m_validInputSignal);
                 }
-            }
 
-            // Drops the COM reference to the frame at once instead of waiting for finalization.
-            Marshal.ReleaseComObject(videoFrame);
+                // Drops the COM reference to the frame at once instead of waiting for finalization.
+                Marshal.ReleaseComObject(videoFrame);
+            }
         }
 
         #endregion

@@ -24,7 +24,9 @@ namespace DeckLink.Tests
         public void IsDeckLinkInstalledOnlyWithACard()
         {
             CDeckLinkIterator.Cards.Clear();
-            Assert.False(new DeckLinkControl().IsDeckLinkInstalled());
+            var control = new DeckLinkControl();
+            Assert.False(control.IsDeckLinkInstalled());
+            control.InitializeDeckLink();
 
             InstallCard("Duo|SDI|1");
             Assert.True(new DeckLinkControl().IsDeckLinkInstalled());

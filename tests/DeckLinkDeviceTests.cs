@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using DeckLinkApi_Interop;
@@ -10,6 +11,11 @@ namespace DeckLink.Tests
     {
         private class ScreenPreview : IDeckLinkScreenPreviewCallback
         {
+        }
+
+        private class FrameWithSignal : IDeckLinkVideoInputFrame
+        {
+            public _BMDFrameFlags GetFlags() => 0;
         }
 
         private static string GetName(IDeckLinkDisplayMode displayMode)
@@ -55,17 +61,38 @@ namespace DeckLink.Tests
         {
             var card = new DeckLinkCard("Duo|SDI|1");
             var device = new DeckLinkDevice(card);
-            var raised = 0;
-            device.InputSignalChanged += _ => raised++;
+            var signals = new List<bool>();
+            device.InputSignalChanged += signals.Add;
 
             device.StartCapture(device.First(), null, false);
-            Assert.Equal(1, raised);
+            Assert.Empty(signals);
 
             card.SetSignal(_BMDVideoConnection.bmdVideoConnectionSDI, null);
-            Assert.Equal(1, raised);
+            Assert.Empty(signals);
 
             card.SetSignal(_BMDVideoConnection.bmdVideoConnectionSDI, _BMDDisplayMode.bmdModeHD1080i50);
-            Assert.Equal(2, raised);
+            Assert.Equal(new[] { true }, signals);
+
+            card.SetSignal(_BMDVideoConnection.bmdVideoConnectionSDI, null);
+            Assert.Equal(new[] { true, false }, signals);
+        }
+
+        [Fact]
+        public void DriverCallbacksNeedNoListenerAndNoFrame()
+        {
+            var card = new DeckLinkCard("Duo|SDI|1");
+            var device = new DeckLinkDevice(card);
+            IDeckLinkInputCallback callback = device;
+            device.StartCapture(device.First(), null, true);
+
+            callback.VideoInputFrameArrived(null, null);
+            callback.VideoInputFormatChanged(_BMDVideoInputFormatChangedEvents.bmdVideoInputDisplayModeChanged,
+                device.Last(), _BMDDetectedVideoInputFormatFlags.bmdDetectedVideoInputYCbCr422);
+            Assert.Equal(_BMDDisplayMode.bmdModeHD1080p25, card.EnabledMode);
+
+            // The frame is no COM object, so releasing it fails here; the missing listener must not fail first.
+            var error = Record.Exception(() => callback.VideoInputFrameArrived(new FrameWithSignal(), null));
+            Assert.IsNotType<NullReferenceException>(error);
         }
 
         [Fact]
@@ -91,7 +118,7 @@ namespace DeckLink.Tests
         [Fact]
         public void StopCaptureStopsStreamsAndDropsListeners()
         {
-            var card = new DeckLinkCard("Duo|SDI|1");
+            var card = new DeckLinkCard("Duo|SDI=PAL|1");
             var device = new DeckLinkDevice(card);
             var raised = 0;
             device.InputSignalChanged += _ => raised++;
