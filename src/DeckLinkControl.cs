@@ -195,7 +195,7 @@ namespace Welvanix.DisplayLink.Video.Decklink
                 var desc = new VMR9VideoDesc();
 
                 // Is interlaced
-                if (((uint)info.InterlaceFlags & (uint)AMInterlace.IsInterlaced) != 0)
+                if ((info.InterlaceFlags & AMInterlace.IsInterlaced) != 0)
                 {
                     Console.WriteLine("VMR9: SetDeinterlaceMode - Interlaced frame detected");
 
@@ -203,19 +203,19 @@ namespace Welvanix.DisplayLink.Video.Decklink
                     desc.dwSampleWidth = info.BmiHeader.Width;
                     desc.dwSampleHeight = info.BmiHeader.Height;
 
-                    if (((uint)info.InterlaceFlags & (uint)AMInterlace.IsInterlaced) != 0)
+                    if ((info.InterlaceFlags & AMInterlace.IsInterlaced) != 0)
                     {
-                        if (((uint)info.InterlaceFlags & (uint)AMInterlace.DisplayModeBobOnly) == 0)
+                        if ((info.InterlaceFlags & AMInterlace.DisplayModeBobOnly) == 0)
                         {
                             desc.SampleFormat = VMR9SampleFormat.ProgressiveFrame;
                         }
 
-                        if (((uint)info.InterlaceFlags & (uint)AMInterlace.OneFieldPerSample) != 0)
+                        if ((info.InterlaceFlags & AMInterlace.OneFieldPerSample) != 0)
                         {
                             // Treat samples alternatively as being the TOP and BOTTOM fields of a frame:
                             // the least significant bit in the time stamp indicates whether this is the
                             // TOP or BOTTOM field.
-                            if (((uint)info.InterlaceFlags & (uint)AMInterlace.Field1First) != 0)
+                            if ((info.InterlaceFlags & AMInterlace.Field1First) != 0)
                             {
                                 desc.SampleFormat = VMR9SampleFormat.FieldSingleEven;
                             }
@@ -224,7 +224,7 @@ namespace Welvanix.DisplayLink.Video.Decklink
                                 desc.SampleFormat = VMR9SampleFormat.FieldSingleOdd;
                             }
                         }
-                        else if (((uint)info.InterlaceFlags & (uint)AMInterlace.Field1First) != 0)
+                        else if ((info.InterlaceFlags & AMInterlace.Field1First) != 0)
                         {
                             desc.SampleFormat = VMR9SampleFormat.FieldInterleavedEvenFirst;
                         }
@@ -392,9 +392,7 @@ namespace Welvanix.DisplayLink.Video.Decklink
             // The format block belongs to this media type and has to be freed here. The pin
             // reference returned by FindPin is released straight after.
             DsUtils.FreeAMMediaType(mediaType);
-            hr = Marshal.ReleaseComObject(inPin);
-            inPin = null;
-            mediaType = null;
+            Marshal.ReleaseComObject(inPin);
         }
 
         /// <summary>
