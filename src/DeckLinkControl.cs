@@ -316,11 +316,11 @@ namespace Welvanix.DisplayLink.Video.Decklink
                             // The GUID was stored as text by the caps loop above. An empty string
                             // means the mode was not offered, so the string is only parsed when it
                             // is non-empty.
-                            var dimod1 = new Guid(pixelAdaptive);
+                            var deinterlaceMode = new Guid(pixelAdaptive);
                             Console.WriteLine("VMR9: trying pixel adaptive");
                             hr = deinterlaceControl.SetDeinterlaceMode(
                                 0,
-                                dimod1);
+                                deinterlaceMode);
 
                             if (hr != 0)
                             {
@@ -339,11 +339,11 @@ namespace Welvanix.DisplayLink.Video.Decklink
                         // is only tried as a last resort.
                         if (medianFiltering != "")
                         {
-                            var dimod1 = new Guid(medianFiltering);
+                            var deinterlaceMode = new Guid(medianFiltering);
                             Console.WriteLine("VMR9: trying median filtering");
                             hr = deinterlaceControl.SetDeinterlaceMode(
                                 0,
-                                dimod1);
+                                deinterlaceMode);
 
                             if (hr != 0)
                             {
@@ -358,11 +358,11 @@ namespace Welvanix.DisplayLink.Video.Decklink
 
                         if (verticalStretch != "")
                         {
-                            var dimod2 = new Guid(verticalStretch);
+                            var deinterlaceMode = new Guid(verticalStretch);
                             Console.WriteLine("VMR9: trying vertical stretch");
                             hr = deinterlaceControl.SetDeinterlaceMode(
                                 0,
-                                dimod2);
+                                deinterlaceMode);
 
                             if (hr != 0)
                             {
